@@ -1,5 +1,7 @@
 namespace Elnovik.Mime
 {
+	using Elnovik.IO;
+
 	/// <summary>
 	/// Represents the Address.
 	/// </summary>

@@ -1,6 +1,7 @@
 namespace Elnovik.Mime
 {
 	using System;
+	using Elnovik.IO;
 
 	/// <summary>
 	/// Represents a Mime.AddressList.

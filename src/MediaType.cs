@@ -127,7 +127,7 @@ namespace Elnovik.Mime {
                 //
                 for (int i = 0; i < mNumParameters; i++) {
                     Parameter param = mParameters[i];
-                    if (String.Compare(param.Name, "boundary", true) == 0) {
+                    if (string.Compare(param.Name, "boundary", true) == 0) {
                         mBoundary = param.Value;
                         break;
                     }
@@ -148,7 +148,7 @@ namespace Elnovik.Mime {
                 bool added = false;
                 for (int i = 0; i < mNumParameters; i++) {
                     Parameter param = mParameters[i];
-                    if (String.Compare(param.Name, "boundary", true) == 0) {
+                    if (string.Compare(param.Name, "boundary", true) == 0) {
                         // Only the first parameter whose name matches is updated; any duplicates
                         // keep their old values.
                         param.Value = mBoundary;
@@ -162,8 +162,9 @@ namespace Elnovik.Mime {
                     param.Name = "boundary";
                     param.Value = value;
                     param.Assemble();
-                    // AddParameter sets Modified. Changing an existing parameter does not, so in
-                    // that case Assemble may not rebuild the header.
+                    // AddParameter sets Modified. Changing an existing parameter's Value marks
+                    // it modified, and that travels to this media type, so Assemble rebuilds the
+                    // header in both cases.
                     AddParameter(param);
                 }
             }
@@ -193,7 +194,7 @@ namespace Elnovik.Mime {
             // Get the current time in milliseconds.  This changes slowly.
             // Thus, the time and our counter should keep us to unique results.
             //
-            long t = DateTime.Now.Ticks/10000L - 62135596800000L;
+            long t = System.DateTime.Now.Ticks/10000L - 62135596800000L;
             int r = (int)(t & 0x7fffffff);
             s.Append(BOUNDARY_CHARS[r % 36]);
             r = r /36;
@@ -232,7 +233,7 @@ namespace Elnovik.Mime {
                 //
                 for (int i = 0; i < mNumParameters; i++) {
                     Parameter param = mParameters[i];
-                    if (String.Compare(param.Name, "name", true) == 0) {
+                    if (string.Compare(param.Name, "name", true) == 0) {
                         mName = param.Value;
                         break;
                     }
@@ -252,7 +253,7 @@ namespace Elnovik.Mime {
                 bool added = false;
                 for (int i = 0; i < mNumParameters; i++) {
                     Parameter param = mParameters[i];
-                    if (String.Compare(param.Name, "name", true) == 0) {
+                    if (string.Compare(param.Name, "name", true) == 0) {
                         param.Value = mName;
                         added = true;
                         break;
@@ -275,7 +276,7 @@ namespace Elnovik.Mime {
                 //
                 for (int i = 0; i < mNumParameters; i++) {
                     Parameter param = mParameters[i];
-                    if (String.Compare(param.Name, "charset", true) == 0) {
+                    if (string.Compare(param.Name, "charset", true) == 0) {
                         mCharset = param.Value;
                         break;
                     }
@@ -295,7 +296,7 @@ namespace Elnovik.Mime {
                 bool added = false;
                 for (int i = 0; i < mNumParameters; i++) {
                     Parameter param = mParameters[i];
-                    if (String.Compare(param.Name, "charset", true) == 0) {
+                    if (string.Compare(param.Name, "charset", true) == 0) {
                         param.Value = mCharset;
                         added = true;
                         break;
@@ -592,37 +593,37 @@ namespace Elnovik.Mime {
                 case 'u':
                    break;
                 case 'm':
-                    if (String.Compare(mType, "message", true) == 0) {
+                    if (string.Compare(mType, "message", true) == 0) {
                         mTypeEnum = MType.Message;
                     }
-                    else if (String.Compare(mType, "multipart", true) == 0) {
+                    else if (string.Compare(mType, "multipart", true) == 0) {
                         mTypeEnum = MType.Multipart;
                     }
-                    else if (String.Compare(mType, "model", true) == 0) {
+                    else if (string.Compare(mType, "model", true) == 0) {
                         mTypeEnum = MType.Model;
                     }
                     break;
 
                 case 't':
-                    if (String.Compare(mType, "text", true) == 0) {
+                    if (string.Compare(mType, "text", true) == 0) {
                         mTypeEnum = MType.Text;
                     }
                     break;
                 case 'i':
-                    if (String.Compare(mType, "image", true) == 0) {
+                    if (string.Compare(mType, "image", true) == 0) {
                         mTypeEnum = MType.Image;
                     }
                     break;
                 case 'a':
-                    if (String.Compare(mType, "application", true) == 0) {
+                    if (string.Compare(mType, "application", true) == 0) {
                         mTypeEnum = MType.Application;
                     }
-                    else if (String.Compare(mType, "audio", true) == 0) {
+                    else if (string.Compare(mType, "audio", true) == 0) {
                         mTypeEnum = MType.Audio;
                     }
                     break;
                 case 'v':
-                    if (String.Compare(mType, "video", true) == 0) {
+                    if (string.Compare(mType, "video", true) == 0) {
                         mTypeEnum = MType.Video;
                     }
                     break;

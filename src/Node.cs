@@ -1,6 +1,7 @@
 namespace Elnovik.Mime
 {
 	using System;
+	using Elnovik.IO;
 
 	/// <summary>
 	/// Represents an abstract Mime.Node.

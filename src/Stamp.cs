@@ -1,4 +1,5 @@
 using System;
+using Elnovik.IO;
 
 namespace Elnovik.Mime
 {
