@@ -214,6 +214,7 @@ namespace Elnovik.Mime
 						// already used.
 						numBytesOnLine = 2;
 						numGroups = 0;
+						length = 0;
 					}
 					// only one space between groups on a line
 					if (numGroups > 0)
@@ -222,7 +223,7 @@ namespace Elnovik.Mime
 					}
 					folded.Append(data, groupBegin, groupLength);
 					numGroups++;
-					numBytesOnLine += 1 + groupLength;
+					numBytesOnLine += length + groupLength;
 				}
 			}
 			ByteString result = folded.ToByteString();

@@ -88,6 +88,7 @@ namespace Elnovik.Mime {
 
             set {
                 mType = value;
+                mTypeEnum = MType.Null;
                 Modified = true;
             }
         }
@@ -323,8 +324,9 @@ namespace Elnovik.Mime {
             mType = "";
             mSubtype = "";
             mTypeEnum = MType.Null;
-            // The cached boundary, name and charset are not cleared; their getters refresh them
-            // from the parameter list when a match exists.
+            mBoundary = "";
+            mName = "";
+            mCharset = "";
             _deleteAllParameters();
 
             if (mString.Length > 0) {
@@ -677,8 +679,8 @@ namespace Elnovik.Mime {
         private static readonly char[] BOUNDARY_CHARS = {
             '0', '1', '2', '3', '4', '5', '6', '7', '8', '9',
             'A', 'B', 'C', 'D', 'E', 'F', 'G', 'H', 'I', 'J',
-            'K', 'L', 'M', 'N', 'O', 'N', 'P', 'Q', 'R', 'S',
-            'T', 'U', 'V', 'W', 'X', 'Y'
+            'K', 'L', 'M', 'N', 'O', 'P', 'Q', 'R', 'S', 'T',
+            'U', 'V', 'W', 'X', 'Y', 'Z'
         };
 
         private string mType;

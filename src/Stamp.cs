@@ -601,7 +601,7 @@ namespace Elnovik.Mime
 		public DateTime Date
 		{
 			get { return mDate; }
-			set { mDate = value; Modified = true; }
+			set { mDate = value; mDate.Parent = this; Modified = true; }
 		}
 
 		/// <summary>

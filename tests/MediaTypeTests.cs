@@ -23,6 +23,11 @@ public class MediaTypeTests
 		Assert.Equal("b 1", type.Boundary);
 		Assert.Equal("us-ascii", type.Charset);
 		Assert.Equal("", type.Name);
+
+		type.String = new ByteString("text/plain");
+		type.Parse();
+		Assert.Equal("", type.Boundary);
+		Assert.Equal("", type.Charset);
 	}
 
 	[Fact]
@@ -38,6 +43,9 @@ public class MediaTypeTests
 		Assert.Equal("b1", clone.Boundary);
 		Assert.Equal(2, clone.NumParameters);
 
+		Assert.Equal(MType.Multipart, type.TypeAsEnum());
+		type.Type = "text";
+		Assert.Equal(MType.Text, type.TypeAsEnum());
 		type.TypeFromEnum(MType.Application);
 		type.Subtype = "pdf";
 		type.RemoveParameterAt(0);
