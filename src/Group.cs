@@ -77,24 +77,17 @@ namespace Elnovik.Mime
 				return;
 			}
 
-			// The members are split as an address list is, and each must be a valid mailbox.
-			ByteString members = mString.Substring(membersBegin - offset, tokenizer.TokenBegin - membersBegin);
-			AddressListParser parser = new AddressListParser(members);
+			// The members are parsed as an address list, and each must be a valid mailbox.
+			AddressList members = new AddressList(mString.Substring(membersBegin - offset, tokenizer.TokenBegin - membersBegin));
+			members.Parse();
 			mIsValid = true;
-			int addressType = parser.ParseNext();
-			while (addressType != AddressListParser.END)
+			for (int i = 0; i < members.NumAddresses; i++)
 			{
-				if (addressType != AddressListParser.NULL)
+				Address member = members.AddressAt(i);
+				if (!(member is Mailbox) || !member.Valid)
 				{
-					Mailbox mailbox = new Mailbox(members.Substring(parser.AddressBeginPos,
-						parser.AddressEndPos - parser.AddressBeginPos));
-					mailbox.Parse();
-					if (addressType != AddressListParser.MAILBOX || !mailbox.Valid)
-					{
-						mIsValid = false;
-					}
+					mIsValid = false;
 				}
-				addressType = parser.ParseNext();
 			}
 		}
 
