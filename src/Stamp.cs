@@ -148,35 +148,35 @@ namespace Elnovik.Mime
 
 			// the string should look like this:
 			// tokens <date> 
-			byte[] b = mString.Data;
-			int a = mString.Offset;
-			int x = a + mString.Length;
+			byte[] buf = mString.Data;
+			int offset = mString.Offset;
+			int limit = offset + mString.Length;
 
 			// find the semicolon, work backwards.
 			// we are currently working with the header contents, no colon.
-			int outer = x;
-			int semi = x;
+			int pos = limit;
+			int semi = limit;
 			// Scans backwards so the last semicolon is taken as the date separator; any earlier
-			// semicolon stays inside the tokens. With no semicolon, semi stays at x, the whole
+			// semicolon stays inside the tokens. With no semicolon, semi stays at limit, the whole
 			// body is read as tokens, and the date keeps its default value.
-			for (outer--; outer >= a; outer--)
+			for (pos--; pos >= offset; pos--)
 			{
-				if (b[outer] == (byte)';')
+				if (buf[pos] == (byte)';')
 				{
-					semi = outer;
+					semi = pos;
 					break;
 				}
 			}
 			// assign date, since we found a semi.
-			if (semi < x)
+			if (semi < limit)
 			{
-				outer = semi + 1;
-				outer = TextUtil.SkipWhiteSpace(b, outer, x);
-				int start = outer;
-				int len = x - start;
+				pos = semi + 1;
+				pos = TextUtil.SkipWhiteSpace(buf, pos, limit);
+				int start = pos;
+				int len = limit - start;
 				// Substring takes an offset relative to the ByteString, so the absolute buffer
-				// index is converted back by subtracting a.
-				ByteString datestr = mString.Substring(start - a, len);
+				// index is converted back by subtracting offset.
+				ByteString datestr = mString.Substring(start - offset, len);
 				datestr = datestr.Trim();
 				mDate.PutString(datestr);
 				mDate.Parse();
@@ -188,32 +188,32 @@ namespace Elnovik.Mime
 			// y" the By part becomes "x from y".
 			int state = 0;
 			ByteStringBuilder sb = new ByteStringBuilder();
-			for (outer = a; outer < semi; )
+			for (pos = offset; pos < semi; )
 			{
-				outer = TextUtil.SkipWhiteSpace(b, outer, semi);
-				if (outer >= semi)
+				pos = TextUtil.SkipWhiteSpace(buf, pos, semi);
+				if (pos >= semi)
 				{
 					// no... we done.
 					break;
 				}
 				// sitting at the head of a comment or token.
-				int cur = outer;
+				int cur = pos;
 				int end = cur;
 				// A parenthesised comment is taken whole, spaces included, and is appended to the
 				// current part like any token. In "from a (b c) by d", From becomes "a (b c)".
-				if (b[outer] == '(')
+				if (buf[pos] == '(')
 				{
 					// comment.
-					outer = TextUtil.SkipComment(b, outer, semi);
+					pos = TextUtil.SkipComment(buf, pos, semi);
 					// sitting at the end of the comment
-					end = outer;
+					end = pos;
 				}
 				else
 				{
 					// token.
-					outer = TextUtil.SkipNonWhiteSpace(b, outer, semi);
+					pos = TextUtil.SkipNonWhiteSpace(buf, pos, semi);
 					// sitting after end of token
-					end = outer;
+					end = pos;
 				}
 				
 				// Tokens are never empty here because whitespace was skipped and cur is below
@@ -227,62 +227,62 @@ namespace Elnovik.Mime
 						// nothing found.
 						case (0):
 							// check for starting text... from,by,via,with,id,for
-							if (0 == ByteString.strcasecmp(b, cur, len, FROM, 0, FROM.Length))
+							if (0 == ByteString.strcasecmp(buf, cur, len, FROM, 0, FROM.Length))
 							{
 								state = 1;
 							}
-							else if (0 == ByteString.strcasecmp(b, cur, len, BY, 0, BY.Length))
+							else if (0 == ByteString.strcasecmp(buf, cur, len, BY, 0, BY.Length))
 							{
 								state = 2;
 							}
-							else if (0 == ByteString.strcasecmp(b, cur, len, VIA, 0, VIA.Length))
+							else if (0 == ByteString.strcasecmp(buf, cur, len, VIA, 0, VIA.Length))
 							{
 								state = 3;
 							}
-							else if (0 == ByteString.strcasecmp(b, cur, len, WITH, 0, WITH.Length))
+							else if (0 == ByteString.strcasecmp(buf, cur, len, WITH, 0, WITH.Length))
 							{
 								state = 4;
 							}
-							else if (0 == ByteString.strcasecmp(b, cur, len, ID, 0, ID.Length))
+							else if (0 == ByteString.strcasecmp(buf, cur, len, ID, 0, ID.Length))
 							{
 								state = 5;
 							}
-							else if (0 == ByteString.strcasecmp(b, cur, len, FOR, 0, FOR.Length))
+							else if (0 == ByteString.strcasecmp(buf, cur, len, FOR, 0, FOR.Length))
 							{
 								state = 6;
 							}
 							break;
 							// from
 						case (1):
-							if (0 == ByteString.strcasecmp(b, cur, len, BY, 0, BY.Length))
+							if (0 == ByteString.strcasecmp(buf, cur, len, BY, 0, BY.Length))
 							{
 								// new state
 								mFrom = sb.ToString();
 								sb = new ByteStringBuilder();
 								state = 2;
 							}
-							else if (0 == ByteString.strcasecmp(b, cur, len, VIA, 0, VIA.Length))
+							else if (0 == ByteString.strcasecmp(buf, cur, len, VIA, 0, VIA.Length))
 							{
 								// new state
 								mFrom = sb.ToString();
 								sb = new ByteStringBuilder();
 								state = 3;
 							}
-							else if (0 == ByteString.strcasecmp(b, cur, len, WITH, 0, WITH.Length))
+							else if (0 == ByteString.strcasecmp(buf, cur, len, WITH, 0, WITH.Length))
 							{
 								// new state
 								mFrom = sb.ToString();
 								sb = new ByteStringBuilder();
 								state = 4;
 							}
-							else if (0 == ByteString.strcasecmp(b, cur, len, ID, 0, ID.Length))
+							else if (0 == ByteString.strcasecmp(buf, cur, len, ID, 0, ID.Length))
 							{
 								// new state
 								mFrom = sb.ToString();
 								sb = new ByteStringBuilder();
 								state = 5;
 							}
-							else if (0 == ByteString.strcasecmp(b, cur, len, FOR, 0, FOR.Length))
+							else if (0 == ByteString.strcasecmp(buf, cur, len, FOR, 0, FOR.Length))
 							{
 								// new state
 								mFrom = sb.ToString();
@@ -296,30 +296,30 @@ namespace Elnovik.Mime
 								{
 									sb.Append((byte)' ');
 								}
-								sb.Append(b, cur, len);
+								sb.Append(buf, cur, len);
 							}
 							break;
 						case (2):
 							// wait for other items
-							if (0 == ByteString.strcasecmp(b, cur, len, VIA, 0, VIA.Length))
+							if (0 == ByteString.strcasecmp(buf, cur, len, VIA, 0, VIA.Length))
 							{
 								mBy = sb.ToString();
 								sb = new ByteStringBuilder();
 								state = 3;
 							}
-							else if (0 == ByteString.strcasecmp(b, cur, len, WITH, 0, WITH.Length))
+							else if (0 == ByteString.strcasecmp(buf, cur, len, WITH, 0, WITH.Length))
 							{
 								mBy = sb.ToString();
 								sb = new ByteStringBuilder();
 								state = 4;
 							}
-							else if (0 == ByteString.strcasecmp(b, cur, len, ID, 0, ID.Length))
+							else if (0 == ByteString.strcasecmp(buf, cur, len, ID, 0, ID.Length))
 							{
 								mBy = sb.ToString();
 								sb = new ByteStringBuilder();
 								state = 5;
 							}
-							else if (0 == ByteString.strcasecmp(b, cur, len, FOR, 0, FOR.Length))
+							else if (0 == ByteString.strcasecmp(buf, cur, len, FOR, 0, FOR.Length))
 							{
 								mBy = sb.ToString();
 								sb = new ByteStringBuilder();
@@ -332,24 +332,24 @@ namespace Elnovik.Mime
 								{
 									sb.Append((byte)' ');
 								}
-								sb.Append(b, cur, len);
+								sb.Append(buf, cur, len);
 							}
 							break;
 						case (3):
 							// wait for other items
-							if (0 == ByteString.strcasecmp(b, cur, len, WITH, 0, WITH.Length))
+							if (0 == ByteString.strcasecmp(buf, cur, len, WITH, 0, WITH.Length))
 							{
 								mVia = sb.ToString();
 								sb = new ByteStringBuilder();
 								state = 4;
 							}
-							else if (0 == ByteString.strcasecmp(b, cur, len, ID, 0, ID.Length))
+							else if (0 == ByteString.strcasecmp(buf, cur, len, ID, 0, ID.Length))
 							{
 								mVia = sb.ToString();
 								sb = new ByteStringBuilder();
 								state = 5;
 							}
-							else if (0 == ByteString.strcasecmp(b, cur, len, FOR, 0, FOR.Length))
+							else if (0 == ByteString.strcasecmp(buf, cur, len, FOR, 0, FOR.Length))
 							{
 								mVia = sb.ToString();
 								sb = new ByteStringBuilder();
@@ -362,18 +362,18 @@ namespace Elnovik.Mime
 								{
 									sb.Append((byte)' ');
 								}
-								sb.Append(b, cur, len);
+								sb.Append(buf, cur, len);
 							}
 							break;
 						case (4):
 							// wait for other items
-							if (0 == ByteString.strcasecmp(b, cur, len, ID, 0, ID.Length))
+							if (0 == ByteString.strcasecmp(buf, cur, len, ID, 0, ID.Length))
 							{
 								mWith = sb.ToString();
 								sb = new ByteStringBuilder();
 								state = 5;
 							}
-							else if (0 == ByteString.strcasecmp(b, cur, len, FOR, 0, FOR.Length))
+							else if (0 == ByteString.strcasecmp(buf, cur, len, FOR, 0, FOR.Length))
 							{
 								mWith = sb.ToString();
 								sb = new ByteStringBuilder();
@@ -386,12 +386,12 @@ namespace Elnovik.Mime
 								{
 									sb.Append((byte)' ');
 								}
-								sb.Append(b, cur, len);
+								sb.Append(buf, cur, len);
 							}
 							break;
 						case (5):
 							// wait for other items
-							if (0 == ByteString.strcasecmp(b, cur, len, FOR, 0, FOR.Length))
+							if (0 == ByteString.strcasecmp(buf, cur, len, FOR, 0, FOR.Length))
 							{
 								mId = sb.ToString();
 								sb = new ByteStringBuilder();
@@ -404,7 +404,7 @@ namespace Elnovik.Mime
 								{
 									sb.Append((byte)' ');
 								}
-								sb.Append(b, cur, len);
+								sb.Append(buf, cur, len);
 							}
 							break;
 						// Once in the for state, no keyword ends it, and every remaining token
@@ -416,7 +416,7 @@ namespace Elnovik.Mime
 							{
 								sb.Append((byte)' ');
 							}
-							sb.Append(b, cur, len);
+							sb.Append(buf, cur, len);
 							break;
 					}
 				}
