@@ -418,8 +418,8 @@ namespace Elnovik.Mime
 
 		private const int MATCH = 31;
 
-		private const int EOM_TOKEN = 0;
-		private const int SPECIAL_TOKEN = 1;
+		private const int EOM_TOKEN = Rfc822Tokenizer.EOF;
+		private const int SPECIAL_TOKEN = Rfc822Tokenizer.SPECIAL;
 
 		//_______________________________________
 
@@ -505,14 +505,14 @@ namespace Elnovik.Mime
 		public int ParseNext()
 		{
 			int type = mTokenizer.ParseNext();
-			int uspanBegin = mTokenizer.TokenBegin;
-			int uspanEnd = mTokenizer.TokenEnd;
+			int tokenBegin = mTokenizer.TokenBegin;
+			int tokenEnd = mTokenizer.TokenEnd;
 
 			// If the first token is EOM_TOKEN, which is zero, the test below fails and the call
 			// reports END with an empty range.
 			mAddressType = END;
-			mAddressBeginPos = uspanBegin;
-			mAddressEndPos = uspanBegin;
+			mAddressBeginPos = tokenBegin;
+			mAddressEndPos = tokenBegin;
 
 			if ((type & MATCH) != 0)
 			{
@@ -532,7 +532,7 @@ namespace Elnovik.Mime
 					}
 					else if (type == SPECIAL_TOKEN)
 					{
-						byte c = mByteArray[uspanBegin];
+						byte c = mByteArray[tokenBegin];
 						switch (state)
 						{
 							case TOP_LEVEL:
@@ -598,10 +598,10 @@ namespace Elnovik.Mime
 						// The range is extended only over tokens that were consumed, so it ends
 						// after the last token of the address and never includes the closing
 						// comma.
-						mAddressEndPos = uspanEnd;
+						mAddressEndPos = tokenEnd;
 						type = mTokenizer.ParseNext();
-						uspanBegin  = mTokenizer.TokenBegin;
-						uspanEnd    = mTokenizer.TokenEnd;
+						tokenBegin  = mTokenizer.TokenBegin;
+						tokenEnd    = mTokenizer.TokenEnd;
 					}
 				} // end while
 
