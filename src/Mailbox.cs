@@ -113,7 +113,7 @@ namespace Elnovik.Mime {
             // This holds the last comment seen after the domain. It is used as the display name
             // only when the leading words turned out to be the local part of a plain address, as
             // in "a@b (Name)".
-            ByteStringBuilder displayNameGuard = null;
+            ByteStringBuilder commentDisplayName = null;
 
             byte[] buf = mText.Data;
             int offset = mText.Offset;
@@ -371,8 +371,8 @@ namespace Elnovik.Mime {
                     int limitOffset = tokenizer.TokenEnd;
                     // A later comment replaces an earlier one, so only the last comment can become
                     // the display name.
-                    displayNameGuard = new ByteStringBuilder(limitOffset - tokenOffset);
-                    Rfc822Tokenizer.AppendDelimited(displayNameGuard,
+                    commentDisplayName = new ByteStringBuilder(limitOffset - tokenOffset);
+                    Rfc822Tokenizer.AppendDelimited(commentDisplayName,
                         buf, tokenOffset, limitOffset, true);
                     break;
                 }
@@ -415,8 +415,8 @@ namespace Elnovik.Mime {
 
                 case Rfc822Tokenizer.COMMENT: {
                     int limitOffset = tokenizer.TokenEnd;
-                    displayNameGuard = new ByteStringBuilder(limitOffset - tokenOffset);
-                    Rfc822Tokenizer.AppendDelimited(displayNameGuard,
+                    commentDisplayName = new ByteStringBuilder(limitOffset - tokenOffset);
+                    Rfc822Tokenizer.AppendDelimited(commentDisplayName,
                         buf, tokenOffset, limitOffset, true);
                     break;
                 }
@@ -444,8 +444,8 @@ namespace Elnovik.Mime {
                 // fallback applies only when the display name was set to null by a plain address.
                 mEncodedDisplayName = displayName.ToByteString().ToString();
             }
-            else if (displayNameGuard != null) {
-                mEncodedDisplayName = displayNameGuard.ToByteString().ToString();
+            else if (commentDisplayName != null) {
+                mEncodedDisplayName = commentDisplayName.ToByteString().ToString();
             }
 
             mLocalPart = localPart.ToByteString().ToString();
@@ -476,14 +476,11 @@ namespace Elnovik.Mime {
                 if (mLocalPart.Length > 0 && mDomain.Length > 0) {
                     // The encoded display name must already be ASCII, with MIME encoded words. Any
                     // other character becomes '?' under Encoding.ASCII.
-                    byte[] encodedDisplayNameBytes =
-                        System.Text.Encoding.ASCII.GetBytes(mEncodedDisplayName);
-                    ByteString encodedDisplayNameByteString = new ByteString(encodedDisplayNameBytes);
+                    ByteString encodedDisplayNameByteString =
+                        new ByteString(Encoding.ASCII.GetBytes(mEncodedDisplayName));
                     ByteStringBuilder b = new ByteStringBuilder(30);
                     if (encodedDisplayNameByteString.Length > 0) {
-                        ByteString quotedDisplayName =
-                            Rfc822Tokenizer.QuoteIfNecessary(encodedDisplayNameByteString);
-                        b.Append(quotedDisplayName);
+                        b.Append(Rfc822Tokenizer.QuoteIfNecessary(encodedDisplayNameByteString));
                         b.Append((byte)' ');
                     }
                     b.Append((byte)'<');
