@@ -24,7 +24,7 @@ namespace Elnovik.Mime
 		/// </summary>
 		/// <param name="other"></param>
 		protected Address(Address other)
-			: base((FieldBody)other)
+			: base(other)
 		{
 			// The flag is copied as it stands, with no new check; the raw string comes from the
 			// FieldBody copy.

@@ -77,7 +77,7 @@ namespace Elnovik.Mime
 		/// Constructs an Mime.AddressList from another address list.
 		/// </summary>
 		public AddressList(AddressList other)
-			: base((FieldBody)other)
+			: base(other)
 		{
 			mNumAddresses = 0;
 			mAddresses = new Address[10];

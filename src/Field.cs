@@ -32,7 +32,7 @@ namespace Elnovik.Mime
 		/// </summary>
 		/// <param name="other"></param>
 		public Field(Field other)
-			: base((Node)other)
+			: base(other)
 		{
 			mFieldName = other.mFieldName;
 			mFieldBody = (FieldBody)other.mFieldBody.Clone();

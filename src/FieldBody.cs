@@ -29,7 +29,7 @@ namespace Elnovik.Mime
 		/// </summary>
 		/// <param name="other"></param>
 		public FieldBody(FieldBody other)
-			: base((Node)other)
+			: base(other)
 		{
 			mIsFoldingEnabled = other.mIsFoldingEnabled;
 			// The unfolded text is not copied; the clone unfolds its own copy of the raw string

@@ -537,7 +537,7 @@ namespace Elnovik.Mime {
                 if (len == 0) {
                     len = 10;
                 }
-                Parameter[] tmp = new Parameter[checked((uint)len)];
+                Parameter[] tmp = new Parameter[len];
                 Array.Copy(mParameters, 0, tmp, 0, mNumParameters);
                 mParameters = tmp;
             }
@@ -590,7 +590,7 @@ namespace Elnovik.Mime {
                 // Test the first character (ignoring case) to identify
                 // which one it might be.
                 //
-                int ch = mType[0] | (int)32;
+                int ch = mType[0] | 32;
                 switch(ch) {
                 case 'u':
                    break;
