@@ -291,8 +291,7 @@ namespace Elnovik.Mime
 
 		private void _addAddress(Address address)
 		{
-			int index = mNumAddresses;
-			_insertAddressAt(index, address);
+			_insertAddressAt(mNumAddresses, address);
 		}
 
 		private void _insertAddressAt(int index, Address address)

@@ -226,8 +226,7 @@ namespace Elnovik.Mime
 					numBytesOnLine += length + groupLength;
 				}
 			}
-			ByteString result = folded.ToByteString();
-			return result;
+			return folded.ToByteString();
 		}
 
 		/// <summary>
@@ -267,8 +266,7 @@ namespace Elnovik.Mime
 					numGroups++;
 				}
 			}
-			ByteString result = unfolded.ToByteString();
-			return result;
+			return unfolded.ToByteString();
 		}
 	}
 }

@@ -224,7 +224,6 @@ namespace Elnovik.Mime {
                 s.Append(BOUNDARY_CHARS[r % 36]);
             }
             Boundary = s.ToString();
-            s = null;
             return Boundary;
         }
 
@@ -507,8 +506,7 @@ namespace Elnovik.Mime {
 
                 // We have one parameter...the semicolon separates.
                 //
-                int te = e;
-                ByteString param = mString.Substring(tb - offset, te - tb);
+                ByteString param = mString.Substring(tb - offset, e - tb);
                 Parameter parameter = new Parameter(param);
                 _addParameter(parameter);
                 parameter.Parse();
@@ -521,8 +519,7 @@ namespace Elnovik.Mime {
         }
 
         private void _addParameter(Parameter param) {
-            int index = mNumParameters;
-            _insertParameterAt(index, param);
+            _insertParameterAt(mNumParameters, param);
         }
 
         private void _insertParameterAt(int index, Parameter param) {
@@ -672,8 +669,7 @@ namespace Elnovik.Mime {
 
         private static long sCounter = 0;
         private static long NextCounter() {
-            long value = System.Threading.Interlocked.Increment(ref sCounter);
-            return value;
+            return System.Threading.Interlocked.Increment(ref sCounter);
         } // NextCounter
 
         private static readonly char[] BOUNDARY_CHARS = {
