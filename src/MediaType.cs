@@ -478,7 +478,7 @@ namespace Elnovik.Mime {
 
                 // Name should follow.  The name is a mime-token.
                 //
-                int tb = e;  // Save the beginning.
+                int paramBegin = e;  // Save the beginning.
                 t = tokenizer.ParseNext();
                 b = tokenizer.TokenBegin;
                 e = tokenizer.TokenEnd;
@@ -506,7 +506,7 @@ namespace Elnovik.Mime {
 
                 // We have one parameter...the semicolon separates.
                 //
-                ByteString param = mString.Substring(tb - offset, e - tb);
+                ByteString param = mString.Substring(paramBegin - offset, e - paramBegin);
                 Parameter parameter = new Parameter(param);
                 _addParameter(parameter);
                 parameter.Parse();
