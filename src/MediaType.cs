@@ -195,15 +195,16 @@ namespace Elnovik.Mime {
             // Get the current time in milliseconds.  This changes slowly.
             // Thus, the time and our counter should keep us to unique results.
             //
-            long t = System.DateTime.Now.Ticks/10000L - 62135596800000L;
+            long t = System.DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond -
+                System.DateTime.UnixEpoch.Ticks / TimeSpan.TicksPerMillisecond;
             int r = (int)(t & 0x7fffffff);
-            s.Append(BOUNDARY_CHARS[r % 36]);
-            r = r /36;
-            s.Append(BOUNDARY_CHARS[r % 36]);
-            r = r/36;
-            s.Append(BOUNDARY_CHARS[r % 36]);
-            r = r/36;
-            s.Append(BOUNDARY_CHARS[r % 36]);
+            s.Append(BOUNDARY_CHARS[r % BOUNDARY_CHARS.Length]);
+            r = r / BOUNDARY_CHARS.Length;
+            s.Append(BOUNDARY_CHARS[r % BOUNDARY_CHARS.Length]);
+            r = r / BOUNDARY_CHARS.Length;
+            s.Append(BOUNDARY_CHARS[r % BOUNDARY_CHARS.Length]);
+            r = r / BOUNDARY_CHARS.Length;
+            s.Append(BOUNDARY_CHARS[r % BOUNDARY_CHARS.Length]);
 
             // The Interlocked counter gives each call in this process its own seed, so two
             // boundaries made in the same millisecond still differ.
@@ -213,15 +214,15 @@ namespace Elnovik.Mime {
             for (int i = 0; i < 4; i++) {
                 r = rn.Next() & 0x7fffffff;
 
-                s.Append(BOUNDARY_CHARS[r % 36]);
+                s.Append(BOUNDARY_CHARS[r % BOUNDARY_CHARS.Length]);
                 // The shift is 6 bits but the modulus is 36, so the four characters taken from one
                 // random value are not independent digits.
                 r >>= 6;
-                s.Append(BOUNDARY_CHARS[r % 36]);
+                s.Append(BOUNDARY_CHARS[r % BOUNDARY_CHARS.Length]);
                 r >>= 6;
-                s.Append(BOUNDARY_CHARS[r % 36]);
+                s.Append(BOUNDARY_CHARS[r % BOUNDARY_CHARS.Length]);
                 r >>= 6;
-                s.Append(BOUNDARY_CHARS[r % 36]);
+                s.Append(BOUNDARY_CHARS[r % BOUNDARY_CHARS.Length]);
             }
             Boundary = s.ToString();
             return Boundary;
