@@ -35,31 +35,31 @@ namespace Elnovik.Mime
 		private static readonly byte[] FOR;
 		
 		/// <summary>
-		/// Store this stamp.
+		/// The from part.
 		/// </summary>
 		private string mFrom;
 		/// <summary>
-		/// Store this stamp.
+		/// The by part.
 		/// </summary>
 		private string mBy;
 		/// <summary>
-		/// Store this stamp.
+		/// The via part.
 		/// </summary>
 		private string mVia;
 		/// <summary>
-		/// Store this stamp.
+		/// The with part.
 		/// </summary>
 		private string mWith;
 		/// <summary>
-		/// Store this message-id.
+		/// The id part.
 		/// </summary>
 		private string mId;
 		/// <summary>
-		/// Store this stamp.
+		/// The for part.
 		/// </summary>
 		private string mFor;
 		/// <summary>
-		/// Store this stamp.
+		/// The date after the last semicolon.
 		/// </summary>
 		private DateTime mDate;
 
